@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Xml;
 using EldeNo.Controller;
@@ -48,6 +49,37 @@ namespace EldeNo.Tests
             Assert.Equal(new[] { "Nguyen Van An", Stamp(true, true) }, Signer(html, "Nguoi mua hang"));
             byte[] qrCode = Convert.FromBase64String(Regex.Match(html, "class=\"hide\"><img src=\"data:image/png;base64,([^\"]*)\"").Groups[1].Value);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, qrCode.Take(4));
+        }
+
+        [Fact]
+        public void RevokedCertificateGetsTheFailureStamp()
+        {
+            XmlDocument invoice = new XmlDocument();
+            invoice.Load(Sample("invoice.xml"));
+            X509Certificate2 company = new X509Certificate2(Convert.FromBase64String(invoice.GetElementsByTagName("X509Certificate")[0].InnerText));
+            X509Store disallowed = new X509Store(StoreName.Disallowed, StoreLocation.LocalMachine);
+            disallowed.Open(OpenFlags.ReadWrite);
+            disallowed.Add(company);
+            try
+            {
+                string html = Render();
+
+                Assert.Equal(Stamp(false, false), Signer(html, "Nguoi ban hang")[1]);
+                Assert.Equal(Stamp(true, true), Signer(html, "Nguoi mua hang")[1]);
+            }
+            finally
+            {
+                disallowed.Remove(company);
+                disallowed.Close();
+            }
+        }
+
+        [Fact]
+        public void ProductTableWithoutRowsComesBackUnchanged()
+        {
+            string html = "<html><body><div id='printView'><div class='VATTEMP'><table><tbody class='prds'></tbody></table></div></div></body></html>";
+
+            Assert.Equal(html, CreatePDF.addBreakPages(html, 10));
         }
 
         [Fact]

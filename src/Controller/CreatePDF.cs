@@ -166,13 +166,13 @@ namespace EldeNo.Controller
                 if (invoiceValidity == 0)
                 {
                     // Status maps to flags the same way for company and customer: Unknown gives
-                    // (true, true), Fail gives (false, false), and anything else gives (true,
+                    // (true, true), Fail and Revoked give (false, false), and Good gives (true,
                     // false).
                     if (comStatus == Utils.CertificateStatus.Unknown)
                     {
                         ImageGenerator.AddCompanyImage(doc, true, true);
                     }
-                    else if (comStatus == Utils.CertificateStatus.Fail)
+                    else if (comStatus == Utils.CertificateStatus.Fail || comStatus == Utils.CertificateStatus.Revoked)
                     {
                         ImageGenerator.AddCompanyImage(doc, false, false);
                     }
@@ -185,7 +185,7 @@ namespace EldeNo.Controller
                     {
                         ImageGenerator.AddCustomerImage(doc, true, true);
                     }
-                    else if (customerStatus == Utils.CertificateStatus.Fail)
+                    else if (customerStatus == Utils.CertificateStatus.Fail || customerStatus == Utils.CertificateStatus.Revoked)
                     {
                         ImageGenerator.AddCustomerImage(doc, false, false);
                     }
@@ -200,7 +200,7 @@ namespace EldeNo.Controller
                     {
                         ImageGenerator.AddCompanyImage(doc, true, true);
                     }
-                    else if (comStatus == Utils.CertificateStatus.Fail)
+                    else if (comStatus == Utils.CertificateStatus.Fail || comStatus == Utils.CertificateStatus.Revoked)
                     {
                         ImageGenerator.AddCompanyImage(doc, false, false);
                     }
@@ -215,7 +215,7 @@ namespace EldeNo.Controller
                     {
                         ImageGenerator.AddCompanyImage(doc, true, true);
                     }
-                    else if (comStatus == Utils.CertificateStatus.Fail)
+                    else if (comStatus == Utils.CertificateStatus.Fail || comStatus == Utils.CertificateStatus.Revoked)
                     {
                         ImageGenerator.AddCompanyImage(doc, false, false);
                     }
@@ -267,6 +267,8 @@ namespace EldeNo.Controller
         {
 
             HtmlDocument html = new HtmlDocument();
+            // SelectNodes gives an empty collection, not null, where nothing matches.
+            html.OptionEmptyCollection = true;
             html.LoadHtml(htmlData);
 
             HtmlNode bodyNode = html.DocumentNode.Descendants("body").First();
