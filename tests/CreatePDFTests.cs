@@ -15,9 +15,9 @@ namespace EldeNo.Tests
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", name);
         }
 
-        private static string Render()
+        private static string Render(string invoice = "invoice.xml")
         {
-            return CreatePDF.CreatePDFFromXMLAndXSLT("File:" + Sample("invoice.xml"), File.ReadAllText(Sample("invoice.xsl")));
+            return CreatePDF.CreatePDFFromXMLAndXSLT("File:" + Sample(invoice), File.ReadAllText(Sample("invoice.xsl")));
         }
 
         private static string Stamp(bool valid, bool unknown)
@@ -49,6 +49,13 @@ namespace EldeNo.Tests
             Assert.Equal(new[] { "Nguyen Van An", Stamp(true, true) }, Signer(html, "Nguoi mua hang"));
             byte[] qrCode = Convert.FromBase64String(Regex.Match(html, "class=\"hide\"><img src=\"data:image/png;base64,([^\"]*)\"").Groups[1].Value);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, qrCode.Take(4));
+        }
+
+        [Fact]
+        public void SignatureOverTheQRCodeDataHolds()
+        {
+            // The QR text is inside the signed Content here; GetHtml swaps it for an image.
+            Assert.Equal(Stamp(true, true), Signer(Render("qr-signed.xml"), "Nguoi ban hang")[1]);
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace EldeNo.Controller
                 doc.XmlResolver = null;
                 doc.PreserveWhitespace = true;
                 // The document is parsed again from the UTF-8 bytes with the same loader settings
-                // as GetData, so whitespace is still kept for signature checking.
+                // as GetData.
                 doc.LoadXml(System.Text.Encoding.UTF8.GetString(invData));
 
                 StringWriter stringWriter = new StringWriter();
@@ -157,7 +157,9 @@ namespace EldeNo.Controller
 
                 DsigGenerator dsignGenerator = new DsigGenerator();
                 //Kiểm tra chữ kí hóa đơn
-                int invoiceValidity = dsignGenerator.VerifyInvoice(Encoding.UTF8.GetBytes(doc.OuterXml));
+                // The signatures are checked on the invoice as it came in, before the QR text was
+                // swapped for an image and the signer names were appended.
+                int invoiceValidity = dsignGenerator.VerifyInvoice(invData);
                 
                 // The result code decides which stamps are added. With 0, both stamps follow their
                 // certificate status. With 1, only the company stamp is added. With 2, the company
