@@ -48,11 +48,11 @@ namespace EldeNo.Controller
 
       // A certificate in the machine's Disallowed store counts as revoked whatever the chain
       // reports.
-      X509Store isRevoked = new X509Store(StoreName.Disallowed, StoreLocation.LocalMachine);
-      isRevoked.Open(OpenFlags.ReadOnly);
+      X509Store disallowedStore = new X509Store(StoreName.Disallowed, StoreLocation.LocalMachine);
+      disallowedStore.Open(OpenFlags.ReadOnly);
 
-      bool revoked = isRevoked.Certificates.Contains(_Cert);
-      isRevoked.Close();
+      bool revoked = disallowedStore.Certificates.Contains(_Cert);
+      disallowedStore.Close();
       bool isRevokedStatus = false;
       bool isUnknownStatus = false;
 
