@@ -87,7 +87,7 @@ namespace EldeNo.Controller
                 StringWriter stringWriter = new StringWriter();
                 // Looked up before any changes are made. The transform only runs when this
                 // instruction exists, and otherwise the method returns an empty string.
-                XmlProcessingInstruction xnlProc = doc.SelectSingleNode("processing-instruction('xml-stylesheet')") as XmlProcessingInstruction;
+                XmlProcessingInstruction xmlProc = doc.SelectSingleNode("processing-instruction('xml-stylesheet')") as XmlProcessingInstruction;
 
 
                 // The plain and the "inv:" prefixed tag names are both checked because invoices
@@ -244,7 +244,7 @@ namespace EldeNo.Controller
                 XslCompiledTransform proc = new XslCompiledTransform();
                 proc.Load(XmlReader.Create(new StringReader(xsltData)));
 
-                if (xnlProc != null)
+                if (xmlProc != null)
                 {
                     proc.Transform(doc, null, stringWriter);
                 }
@@ -508,7 +508,7 @@ namespace EldeNo.Controller
             }
 
             // Returns the whole first document, which now holds every page.
-            return html.DocumentNode.InnerHtml.ToString();
+            return html.DocumentNode.InnerHtml;
         }
 
         

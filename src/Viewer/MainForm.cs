@@ -55,8 +55,8 @@ namespace EldeNo.Viewer
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(path);
-                XmlProcessingInstruction xnlProc = doc.SelectSingleNode("processing-instruction('xml-stylesheet')") as XmlProcessingInstruction;
-                Match href = Regex.Match(xnlProc == null ? "" : xnlProc.Data, "href\\s*=\\s*[\"']([^\"']+)");
+                XmlProcessingInstruction xmlProc = doc.SelectSingleNode("processing-instruction('xml-stylesheet')") as XmlProcessingInstruction;
+                Match href = Regex.Match(xmlProc == null ? "" : xmlProc.Data, "href\\s*=\\s*[\"']([^\"']+)");
                 if (!href.Success)
                 {
                     throw new InvalidDataException(Path.GetFileName(path) + " names no stylesheet.");
